@@ -1,0 +1,60 @@
+using System;
+using CALVERA.SharePoint.CacheRefresh.Entities;
+using Microsoft.SharePoint;
+using CALVERA.SharePoint.CacheRefresh.Interfaces;
+
+namespace CALVERA.SharePoint.CacheRefresh.Adapters
+{
+   public static class SPListItemToSPCacheConfigItem
+   {
+      public static SPCacheConfigItem Convert(SPListItem item)
+      {
+         return new SPCacheConfigItem
+                   {
+                      ListItemId = item.ID,
+                      CacheKey = item.Title,
+                      Description = item["CALVERACacheDescription"].ToString(),
+                      CacheDependencyPath = item["CALVERACacheFileDependencyPath"].ToString(),
+                      CacheFrequency = Int32.Parse(item["CALVERACacheFrequency"].ToString()),
+                      CacheEnabled = item["CALVERACacheEnabled"].ToString().ToLower() == "true"
+                   };
+      }
+   }
+
+   public class SPListItemToICacheConfigItemAdapter : ICacheConfigItem
+   {
+      public SPListItemToICacheConfigItemAdapter(SPListItem item)
+      {
+         this.ListItemId = item.ID;
+         this.CacheKey = item.Title;
+         this.Description = item["CALVERACacheDescription"].ToString();
+         this.CacheDependencyPath = item["CALVERACacheFileDependencyPath"].ToString();
+         this.CacheFrequency = Int32.Parse(item["CALVERACacheFrequency"].ToString());
+         this.CacheEnabled = item["CALVERACacheEnabled"].ToString().ToLower() == "true";
+
+      }
+      #region Implementation of ICacheConfigItem
+
+      public int ListItemId { get; set; }
+
+      public string CacheKey { get; set; }
+
+      public string Description { get; set; }
+
+      public String CacheDependencyPath { get; set; }
+
+      public int CacheFrequency { get; set; }
+
+      public bool CacheEnabled { get; set; }
+
+      public bool Exists { get; set; }
+
+      #endregion
+
+      public static ICacheConfigItem Convert(SPListItem item)
+      {
+         ICacheConfigItem result = new SPListItemToICacheConfigItemAdapter(item);
+         return result;
+      }
+   }
+}

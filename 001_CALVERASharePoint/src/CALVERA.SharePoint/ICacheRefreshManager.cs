@@ -1,0 +1,8 @@
+namespace CALVERA.SharePoint.CacheRefresh.Interfaces
+{
+    public interface ICacheRefreshManager
+    {
+        bool InvalidateCache(string cacheKey);
+        bool RebuildCacheTimerJobs();
+    }
+}

@@ -1,0 +1,7 @@
+namespace CALVERA.SharePoint.CacheRefresh.Interfaces
+{
+    public interface IConfigurationManager
+    {
+        bool Refresh();
+    }
+}
