@@ -16,7 +16,7 @@ using Microsoft.SharePoint.WebControls;
 
 namespace CALVERA.SharePoint.CacheRefresh
 {
-    public class CacheManager : ICacheRefreshManager
+    public class CacheRefreshManager : ICacheRefreshManager
     {
         #region Fields
 
@@ -28,11 +28,11 @@ namespace CALVERA.SharePoint.CacheRefresh
 
         #region Construction
 
-        public CacheManager()
+        public CacheRefreshManager()
         {
         }
 
-        public CacheManager(SPWebApplication hostWebApplication)
+        public CacheRefreshManager(SPWebApplication hostWebApplication)
         {
             SPSite aSite = hostWebApplication.Sites.FirstOrDefault();
 
@@ -45,7 +45,7 @@ namespace CALVERA.SharePoint.CacheRefresh
             _repository = new SPCacheConfigurationRepository(_hostWebApplicationUrl);
         }
 
-        public CacheManager(string hostWebApplicationUrl)
+        public CacheRefreshManager(string hostWebApplicationUrl)
         {
             _hostWebApplicationUrl = hostWebApplicationUrl;
             _repository = new SPCacheConfigurationRepository(hostWebApplicationUrl);

@@ -9,7 +9,7 @@ using CALVERA.SharePoint.CacheRefresh.Repositories;
 
 namespace CALVERA.SharePoint.CacheRefresh.PowerShell
 {
-    [Cmdlet(VerbsCommon.Update, "CALVERACacheConfigTimerJobs", SupportsShouldProcess = true)]
+    [Cmdlet(VerbsData.Update, "CALVERACacheConfigTimerJobs", SupportsShouldProcess = true)]
     public class UpdateCacheConfigTimerJobs : SPSetCmdletBase<string>
     {
         [Parameter(Mandatory = true, HelpMessage = "The Url of the SharePoint Web Application that is hosting the Cache Configuration List")]

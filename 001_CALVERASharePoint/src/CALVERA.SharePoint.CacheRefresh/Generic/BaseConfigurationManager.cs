@@ -113,7 +113,7 @@ namespace CALVERA.SharePoint.CacheRefresh
 
          try
          {
-            ICacheRefreshManager cacheManager = new CacheManager(_cacheListHostUrl);
+            ICacheRefreshManager cacheManager = new CacheRefreshManager(_cacheListHostUrl);
             result = cacheManager.InvalidateCache(ListCacheKey);
          }
          catch (Exception exception)
@@ -164,12 +164,21 @@ namespace CALVERA.SharePoint.CacheRefresh
       /// <returns></returns>
       protected virtual T GetFromCache<T>()
       {
+         return GetFromCache<T>(CacheKey);
+      }
+
+      /// <summary>
+      /// Examines the cache for an object reference under the given key.
+      /// </summary>
+      /// <returns></returns>
+      protected virtual T GetFromCache<T>(string cacheKey)
+      {
          T targetObject = default(T);
          if (_cache != null)
          {
-            if (_cache.Get(CacheKey) != null)
+            if (_cache.Get(cacheKey) != null)
             {
-               targetObject = (T)_cache.Get(CacheKey);
+               targetObject = (T)_cache.Get(cacheKey);
             }
          }
          return targetObject;
@@ -182,6 +191,17 @@ namespace CALVERA.SharePoint.CacheRefresh
       /// <returns></returns>
       protected virtual bool AddToCache<T>(T configuration)
       {
+         return AddToCache<T>(configuration, CacheKey);
+      }
+
+      /// <summary>
+      /// Adds to cache under the given key.
+      /// </summary>
+      /// <param name="configuration">The object to cache.</param>
+      /// <param name="cacheKey">The cache key.</param>
+      /// <returns></returns>
+      protected virtual bool AddToCache<T>(T configuration, string cacheKey)
+      {
          bool result = false;
          try
          {
@@ -192,8 +212,8 @@ namespace CALVERA.SharePoint.CacheRefresh
                {
                   TimeSpan cacheExpiry = TimeSpan.FromMinutes(cacheDependency.CacheLifeTime);
                   DateTime absoluteExpiration = cacheExpiry.TotalMinutes > 0 ? DateTime.Now.Add(cacheExpiry) : Cache.NoAbsoluteExpiration;
-                  logger.TraceToDeveloper(String.Format("Adding {3} to Cache {0} for {1} Minutes, Expires at {2}", CacheKey, cacheExpiry.TotalMinutes, absoluteExpiration.ToLongTimeString(), configuration.GetType()), 0, TraceSeverity.Monitorable, "pelvaLio SharePoint/General");
-                  _cache.Insert(CacheKey, configuration, cacheDependency, absoluteExpiration, Cache.NoSlidingExpiration, CacheItemPriority.Normal, CacheItemRemoved);
+                  logger.TraceToDeveloper(String.Format("Adding {3} to Cache {0} for {1} Minutes, Expires at {2}", cacheKey, cacheExpiry.TotalMinutes, absoluteExpiration.ToLongTimeString(), configuration.GetType()), 0, TraceSeverity.Monitorable, "pelvaLio SharePoint/General");
+                  _cache.Insert(cacheKey, configuration, cacheDependency, absoluteExpiration, Cache.NoSlidingExpiration, CacheItemPriority.Normal, CacheItemRemoved);
                   result = true;
                }
             }
@@ -229,7 +249,7 @@ namespace CALVERA.SharePoint.CacheRefresh
          {
            if (!String.IsNullOrEmpty(_cacheListHostUrl))
            {
-              CacheManager cm = new CacheManager(_cacheListHostUrl);
+              CacheRefreshManager cm = new CacheRefreshManager(_cacheListHostUrl);
               result = cm.GetCacheDependency(_cacheKey);
            }
            else

@@ -56,7 +56,7 @@ namespace CALVERA.SharePoint.CacheRefresh.PowerShell
                 }
 
                 //We need to rebuild our Time Jobs.
-                ICacheRefreshManager refMgr = new CacheManager(uri.ToString());
+                ICacheRefreshManager refMgr = new CacheRefreshManager(uri.ToString());
                 refMgr.RebuildCacheTimerJobs();
                 using (var repo = new SPCacheConfigurationRepository(uri.ToString()))
                 {

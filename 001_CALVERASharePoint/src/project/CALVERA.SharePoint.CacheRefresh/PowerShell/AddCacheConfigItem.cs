@@ -62,7 +62,7 @@ namespace CALVERA.SharePoint.CacheRefresh.PowerShell
          using(ICacheConfigurationRepository repository = new SPCacheConfigurationRepository(Url))
          {
             ICacheConfigItem addedItem = repository.Add(CacheKey, Description, DependencyFilePath, CacheInterval, CacheEnabled);
-            CacheManager cm = new CacheManager(Url);
+            CacheRefreshManager cm = new CacheRefreshManager(Url);
             cm.RebuildCacheTimerJobs();
             WriteObject(addedItem);
          }

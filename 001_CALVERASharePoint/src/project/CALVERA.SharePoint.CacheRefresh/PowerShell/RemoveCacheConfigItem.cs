@@ -48,7 +48,7 @@ namespace CALVERA.SharePoint.CacheRefresh.PowerShell
 
             if (removedItem)
             {
-               CacheManager cm = new CacheManager(Url);
+               CacheRefreshManager cm = new CacheRefreshManager(Url);
                cm.RebuildCacheTimerJobs();
             }
          }

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Microsoft.SharePoint.Administration;
 using CALVERA.SharePoint.CacheRefresh.Examples;
-using Microsoft.Practices.SharePoint.Common.Serialization;
 using Microsoft.Practices.SharePoint.Common.ServiceLocation;
 using Microsoft.Practices.SharePoint.Common.Logging;
 

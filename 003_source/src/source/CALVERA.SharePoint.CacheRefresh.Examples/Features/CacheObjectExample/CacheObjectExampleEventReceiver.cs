@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
-using Microsoft.SharePoint.Security;
 
 namespace CALVERA.SharePoint.CacheRefresh.Examples.Features.CacheObjectExample
 {

@@ -9,8 +9,6 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
-using Microsoft.SharePoint.Security;
-using Microsoft.SharePoint.Administration.Health;
 using System.Linq;
 using System.ComponentModel;
 
