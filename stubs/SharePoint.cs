@@ -360,7 +360,7 @@ namespace Microsoft.SharePoint
         public object Parent { get; private set; }
     }
 
-    /// <summary>The features active at a scope: adding one activates it (its list instance, then its receiver), removing one deactivates it.</summary>
+    /// <summary>The features active at a scope: adding one activates it (its list instance, then its receiver; a receiver that fails undoes it), removing one deactivates it.</summary>
     public class SPFeatureCollection : IEnumerable<SPFeature>
     {
         private readonly List<SPFeature> features = new List<SPFeature>();
@@ -392,9 +392,17 @@ namespace Microsoft.SharePoint
             }
 
             SPFeatureReceiver receiver = SPFeatureReceiver.Create(definition);
-            if (receiver != null)
+            try
             {
-                receiver.FeatureActivated(new SPFeatureReceiverProperties { Feature = feature, Definition = definition });
+                if (receiver != null)
+                {
+                    receiver.FeatureActivated(new SPFeatureReceiverProperties { Feature = feature, Definition = definition });
+                }
+            }
+            catch
+            {
+                features.Remove(feature);
+                throw;
             }
 
             return feature;
@@ -468,7 +476,7 @@ namespace Microsoft.SharePoint.Utilities
     {
         public static bool Redirect(string url, SPRedirectFlags flags, HttpContext context)
         {
-            context.Response.Redirect(url, false);
+            context.Response.Redirect(url, true);
             return true;
         }
     }
