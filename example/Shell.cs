@@ -227,7 +227,12 @@ namespace CALVERA.SharePoint.CacheRefresh.ExampleHost
 
         private static void Print(object value)
         {
-            if (value == null || value is string)
+            if (value == null)
+            {
+                return;
+            }
+
+            if (value is string)
             {
                 Console.WriteLine(value);
                 return;
