@@ -250,7 +250,7 @@ namespace CALVERA.SharePoint.CacheRefresh
            if (!String.IsNullOrEmpty(_cacheListHostUrl))
            {
               CacheRefreshManager cm = new CacheRefreshManager(_cacheListHostUrl);
-              result = cm.GetCacheDependency(_cacheKey);
+              result = cm.GetCacheDependency(ListCacheKey);
            }
            else
            {

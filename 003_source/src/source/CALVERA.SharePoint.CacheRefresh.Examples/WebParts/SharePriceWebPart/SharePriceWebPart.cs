@@ -129,6 +129,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Examples.WebParts.SharePriceWebPart
             var button = sender as Button;
             if (button != null)
             {
+                StockName = txtStockName.Text;
                 PopulateSharePriceValue();
             }
         }
