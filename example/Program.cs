@@ -15,9 +15,19 @@ namespace CALVERA.SharePoint.CacheRefresh.ExampleHost
         public static void Main(string[] args)
         {
             Shell shell = Open(args.Length > 0 ? args[0] : "http://localhost/", null, null);
-            string line;
-            while (Prompt() && (line = Console.ReadLine()) != null)
+            while (true)
             {
+                if (!Console.IsInputRedirected)
+                {
+                    Console.Write("PS> ");
+                }
+
+                string line = Console.ReadLine();
+                if (line == null)
+                {
+                    return;
+                }
+
                 shell.Run(line);
             }
         }
@@ -38,16 +48,6 @@ namespace CALVERA.SharePoint.CacheRefresh.ExampleHost
             Shell shell = (Shell)ApplicationHost.CreateApplicationHost(typeof(Shell), "/", site);
             shell.Start(url, output, log);
             return shell;
-        }
-
-        private static bool Prompt()
-        {
-            if (!Console.IsInputRedirected)
-            {
-                Console.Write("PS> ");
-            }
-
-            return true;
         }
     }
 }
