@@ -102,7 +102,7 @@ namespace CALVERA.SharePoint.CacheRefresh.ExampleHost
                     SPFeatureReceiver receiver = SPFeatureReceiver.Create(definition);
                     if (receiver != null)
                     {
-                        receiver.FeatureInstalled(new SPFeatureReceiverProperties { Definition = definition });
+                        receiver.FeatureInstalled(new SPFeatureReceiverProperties());
                     }
 
                     break;

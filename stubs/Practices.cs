@@ -216,17 +216,11 @@ namespace Microsoft.Practices.SharePoint.Common.Configuration
 {
     public enum ConfigLevel
     {
-        CurrentSPWeb,
-        CurrentSPSite,
-        CurrentSPWebApplication,
         CurrentSPFarm
     }
 
     public class ConfigurationException : Exception
     {
-        public ConfigurationException(string message) : base(message)
-        {
-        }
     }
 
     public interface IPropertyBag
@@ -279,7 +273,7 @@ namespace Microsoft.Practices.SharePoint.Common.Configuration
         void RemoveKeyFromPropertyBag(string key, IPropertyBag propertyBag);
     }
 
-    /// <summary>Keeps values as strings in the property bag; only the farm's bag is kept here.</summary>
+    /// <summary>Keeps values as strings in the property bag; only the farm's bag is kept here, the only one the parts use.</summary>
     public class ConfigManager : IConfigManager
     {
         public bool CanAccessFarmConfig
@@ -289,11 +283,6 @@ namespace Microsoft.Practices.SharePoint.Common.Configuration
 
         public IPropertyBag GetPropertyBag(ConfigLevel level)
         {
-            if (level != ConfigLevel.CurrentSPFarm)
-            {
-                throw new ConfigurationException(string.Format("The {0} property bag is not kept here.", level));
-            }
-
             return new SPFarmPropertyBag(SPFarm.Local);
         }
 

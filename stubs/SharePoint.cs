@@ -335,11 +335,6 @@ namespace Microsoft.SharePoint
         public Type ReceiverType { get; set; }
 
         public Func<SPList> ListInstance { get; set; }
-
-        public override string ToString()
-        {
-            return DisplayName;
-        }
     }
 
     public class SPFeature
@@ -396,7 +391,7 @@ namespace Microsoft.SharePoint
             {
                 if (receiver != null)
                 {
-                    receiver.FeatureActivated(new SPFeatureReceiverProperties { Feature = feature, Definition = definition });
+                    receiver.FeatureActivated(new SPFeatureReceiverProperties { Feature = feature });
                 }
             }
             catch
@@ -419,7 +414,7 @@ namespace Microsoft.SharePoint
             SPFeatureReceiver receiver = SPFeatureReceiver.Create(feature.Definition);
             if (receiver != null)
             {
-                receiver.FeatureDeactivating(new SPFeatureReceiverProperties { Feature = feature, Definition = feature.Definition });
+                receiver.FeatureDeactivating(new SPFeatureReceiverProperties { Feature = feature });
             }
 
             features.Remove(feature);
@@ -460,8 +455,6 @@ namespace Microsoft.SharePoint
     public class SPFeatureReceiverProperties
     {
         public SPFeature Feature { get; set; }
-
-        public SPFeatureDefinition Definition { get; set; }
     }
 }
 
