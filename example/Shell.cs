@@ -75,14 +75,13 @@ namespace CALVERA.SharePoint.CacheRefresh.ExampleHost
         /// <summary>Runs one command line and prints what it writes, or its error; then the timer service runs the jobs that are due.</summary>
         public void Run(string line)
         {
-            Dictionary<string, object> arguments = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-            string command = null;
+            string command = line.Trim().Split(' ')[0];
             try
             {
-                command = Parse(line, arguments);
                 if (command.Length > 0 && !command.StartsWith("#"))
                 {
-                    Execute(command, arguments);
+                    Dictionary<string, object> arguments = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                    Execute(Parse(line, arguments), arguments);
                 }
             }
             catch (Exception e)
