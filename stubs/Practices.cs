@@ -148,7 +148,7 @@ namespace Microsoft.Practices.SharePoint.Common.Logging
         public DiagnosticsCategoryCollection DiagnosticsCategories { get; private set; }
     }
 
-    /// <summary>The areas saved in the farm's configuration, one area per name: adding a present name replaces it.</summary>
+    /// <summary>The areas saved in the farm's configuration, one area per name: adding a present name is refused.</summary>
     public class DiagnosticsAreaCollection : Collection<DiagnosticsArea>
     {
         private const string ConfigKey = "Microsoft.Practices.SharePoint.Common.DiagnosticsAreas";
@@ -175,8 +175,12 @@ namespace Microsoft.Practices.SharePoint.Common.Logging
 
         protected override void InsertItem(int index, DiagnosticsArea item)
         {
-            Remove(this.FirstOrDefault(a => a.Name == item.Name));
-            base.InsertItem(Count, item);
+            if (this.Any(a => a.Name == item.Name))
+            {
+                throw new InvalidOperationException(string.Format("The diagnostics area {0} already exists.", item.Name));
+            }
+
+            base.InsertItem(index, item);
         }
 
         public void SaveConfiguration()

@@ -125,9 +125,9 @@ namespace CALVERA.SharePoint.CacheRefresh.Tests
             using (Session session = new Session())
             {
                 const string Core = "-Identity CALVERA.SharePoint.CacheRefresh\\RegisterDiagnosticLogging";
-                session.Run("Install-SPFeature -Identity RegisterDiagnosticLogging", "Enable-SPFeature -Identity RegisterDiagnosticLogging");
+                Assert.Equal(string.Empty, session.Run("Install-SPFeature -Identity RegisterDiagnosticLogging", "Enable-SPFeature -Identity RegisterDiagnosticLogging"));
                 Assert.Single(Regex.Matches(session.Log, "Creating Diagnostic Category General in Fabrikam Diagnostics"));
-                session.Run("Enable-SPFeature " + Core, "Disable-SPFeature " + Core);
+                Assert.Equal(string.Empty, session.Run("Install-SPFeature " + Core, "Enable-SPFeature " + Core, "Disable-SPFeature " + Core));
                 Assert.Contains("Removing Diagnostic Area pelvaLio SharePoint", session.Log);
                 session.Run("Enable-SPFeature " + Core);
                 Assert.Equal(2, Regex.Matches(session.Log, "Creating Diagnostic Category General in pelvaLio SharePoint").Count);

@@ -96,7 +96,10 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.RegisterDiagnosticLogging
                 }
 
                 logger.TraceToDeveloper(String.Format("Saving Logging Diagnostic Areas {0}", area.Name), TraceSeverity.Monitorable);
-                areas.Add(area);
+                if (!areas.Contains(area))
+                {
+                    areas.Add(area);
+                }
                 areas.SaveConfiguration();
 
                 logger.TraceToDeveloper(String.Format("Registered the SharePoint Patterns and Practice Logging Configuration", 10000));
@@ -209,7 +212,10 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.RegisterDiagnosticLogging
             try
             {
                 SPDiagnosticsCategory ct = GetDiagnosticCategory(categoryName);
-                result = String.Format("{0}/{1}", ct.Area.Name, ct.Name);
+                if (ct != null)
+                {
+                    result = String.Format("{0}/{1}", ct.Area.Name, ct.Name);
+                }
             }
             catch (Exception ex)
             {

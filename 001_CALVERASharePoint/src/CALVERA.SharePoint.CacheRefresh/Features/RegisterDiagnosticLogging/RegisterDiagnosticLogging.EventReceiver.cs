@@ -93,7 +93,10 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.RegisterDiagnosticLogging
                 }
                 logger.TraceToDeveloper(
                     string.Format("Saving Logging Diagnostic Areas {0}", logArea.Name), TraceSeverity.Monitorable);
-                areas.Add(logArea);
+                if (!areas.Contains(logArea))
+                {
+                    areas.Add(logArea);
+                }
                 areas.SaveConfiguration();
                 logger.TraceToDeveloper(
                     string.Format("Registered the SharePoint Patterns and Practice Logging Configuration"));
@@ -200,7 +203,10 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.RegisterDiagnosticLogging
             try
             {
                 var category = GetDiagnosticCategory(categoryName);
-                retVal = string.Format("{0}/{1}", category.Area.Name, category.Name);
+                if (category != null)
+                {
+                    retVal = string.Format("{0}/{1}", category.Area.Name, category.Name);
+                }
             }
             catch (Exception)
             {
