@@ -39,6 +39,7 @@ namespace CALVERA.SharePoint.CacheRefresh.PowerShell
                 if (!site.RootWeb.Exists)
                 {
                     WriteObject(String.Format("Cannot find SPWeb at {0}", webUri.LocalPath));
+                    return;
                 }
 
                 try

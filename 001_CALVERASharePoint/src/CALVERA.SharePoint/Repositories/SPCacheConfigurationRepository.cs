@@ -39,6 +39,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Repositories
             
             if(_list == null)
             {
+                _site.Dispose();
                 throw new SPException(string.Format("Cannot find Cache Configuration List {0}", Common.Constants.Lists.CacheList));
             }
 

@@ -83,6 +83,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.CacheConfiguration
                }
             }
          });
+         rootSite.Dispose();
          _logger.TraceToDeveloper("CacheConfigurationEventReceiver::FeatureActivated() Exit", 0, TraceSeverity.Verbose, "pelvaLio SharePoint/General");
       }
 
@@ -144,6 +145,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.CacheConfiguration
                }
             }
          });
+         rootSite.Dispose();
          _logger.TraceToDeveloper("CacheConfigurationEventReceiver::FeatureActivated() Exit", 0, TraceSeverity.Verbose, "pelvaLio SharePoint/General");
       }
    }

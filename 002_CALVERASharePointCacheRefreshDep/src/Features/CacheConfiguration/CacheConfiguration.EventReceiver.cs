@@ -83,6 +83,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.CacheConfiguration
                     }
                 }
             });
+            rootSite.Dispose();
 
             _logger.TraceToDeveloper("CacheConfigurationEventReceiver::FeatureActivated() Exit",
                0, TraceSeverity.Verbose, "Fabrikam Diagnostics/General");
@@ -151,6 +152,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.CacheConfiguration
                     }
                 }
             });
+            rootSite.Dispose();
 
             _logger.TraceToDeveloper("CacheConfigurationEventReceiver::FeatureActivated() Exit",
                0, TraceSeverity.Verbose, "Fabrikam Diagnostics/General");
