@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Web;
 using CALVERA.SharePoint.CacheRefresh.Entities;
 using CALVERA.SharePoint.CacheRefresh.Examples;
@@ -93,6 +95,26 @@ namespace CALVERA.SharePoint.CacheRefresh.Tests
                 Assert.Equal("Example", SPCacheFileDependency.ResolveCacheFilePath(Session.Url, "example").CacheKey);
                 ApplicationException unknown = Assert.Throws<ApplicationException>(() => SPCacheFileDependency.ResolveCacheFilePath(Session.Url, "Nope"));
                 Assert.Equal("Unable to find the Cache Configuration Key Nope in " + Session.Url, unknown.Message);
+            }
+        }
+
+        [Fact]
+        public void SharePriceClient_ReadsTheServicesQuote_WhateverTheServersCulture()
+        {
+            string quote = Path.Combine(Path.GetTempPath(), "ZZCULTURE.csv");
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                File.WriteAllText(quote, "\"Test Ltd\",\"12/10/2026\",\"1.5\"\r\n");
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                SharePrice price = new SharePriceClient("file://" + Path.Combine(Path.GetTempPath(), "{0}.csv")).GetSharePrice("ZZCULTURE");
+                Assert.Equal(1.5, price.LastTrade);
+                Assert.Equal(new DateTime(2026, 12, 10), price.LastTradeDate);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+                File.Delete(quote);
             }
         }
 

@@ -33,7 +33,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Examples
 
         static ILogger _logger = SharePointServiceLocator.GetCurrent().GetInstance<ILogger>();
 
-        string _sharePriceFormatUrl = "http://finance.yahoo.com/d/quotes.csv?s={0}&f=nl1";
+        string _sharePriceFormatUrl = "http://finance.yahoo.com/d/quotes.csv?s={0}&f=nd1l1";
 
         // Gets the Last Share Price 
         public SharePrice GetSharePrice(string ticker)
@@ -55,8 +55,8 @@ namespace CALVERA.SharePoint.CacheRefresh.Examples
                     // Remove Tokens
                     sharePriceResult = sharePriceResult.Replace("\"", "");
                     sharePriceResult = sharePriceResult.Replace("\\", "");
-                    sharePriceResult = sharePriceResult.Replace("/r", "");
-                    sharePriceResult = sharePriceResult.Replace("/n", "");
+                    sharePriceResult = sharePriceResult.Replace("\r", "");
+                    sharePriceResult = sharePriceResult.Replace("\n", "");
 
                     // Split based on a , which is what the service call returns
                     // MSFT,"9/14/2012","27.43"
@@ -69,8 +69,8 @@ namespace CALVERA.SharePoint.CacheRefresh.Examples
                         sharePrice.Name = parts[0];
 
                         // Convert to the Correct Formats C# etc
-                        sharePrice.LastTradeDate = DateTime.Parse(parts[1], CultureInfo.CurrentCulture);
-                        sharePrice.LastTrade = Double.Parse(parts[2]);
+                        sharePrice.LastTradeDate = DateTime.Parse(parts[1], CultureInfo.InvariantCulture);
+                        sharePrice.LastTrade = Double.Parse(parts[2], CultureInfo.InvariantCulture);
 
                         // Set the Date and Time to now - as this is the time that we found this
                         sharePrice.LastModified = DateTime.Now;

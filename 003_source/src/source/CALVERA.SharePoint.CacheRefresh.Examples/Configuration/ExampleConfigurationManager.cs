@@ -23,7 +23,10 @@ namespace CALVERA.SharePoint.CacheRefresh.Examples.Configuration
                     {
                         lock (syncRoot)
                         {
-                            _configurationManagerSingleton = new ExampleConfigurationManager();
+                            if (_configurationManagerSingleton == null)
+                            {
+                                _configurationManagerSingleton = new ExampleConfigurationManager();
+                            }
                         }
                     }
                 }

@@ -38,11 +38,11 @@ namespace CALVERA.SharePoint.CacheRefresh.Examples.EventReceivers
                             
                             if (updatedItem.Fields.ContainsField("Title"))
                             {
-                                title = updatedItem["Title"].ToString();
+                                title = Convert.ToString(updatedItem["Title"]);
                             }
                             if (updatedItem.Fields.ContainsField("Subject"))
                             {
-                                subject = updatedItem["Subject"].ToString();
+                                subject = Convert.ToString(updatedItem["Subject"]);
                             }
                             // Depending on the Item that is modified update the object.
                             switch (title)
@@ -63,7 +63,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Examples.EventReceivers
                                     // dont let them update the Object - this should never be hit unless they have erroneously added a record to the list.
                                     properties.ErrorMessage = string.Format("List Item Title: {0} Not Supported", title);
                                     properties.Cancel = true;
-                                    break;
+                                    return;
                             }
                             // Update Config Hive With Current Modified Date
                             configuration.Modified = DateTime.Now;

@@ -61,6 +61,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Examples.WebParts.SharePriceWebPart
             SPWebApplication webApplication = siteCollection.WebApplication;
             SPSite adminSite = webApplication.Sites[0];
             _cacheManager = new SharePriceCacheManager(adminSite.Url);
+            adminSite.Dispose();
         }
 
         protected override void CreateChildControls()
