@@ -232,6 +232,12 @@ namespace Microsoft.SharePoint.Administration
         }
     }
 
+    /// <summary>Marks a field of a job that SharePoint stores with it; here the farm keeps the job object itself.</summary>
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class PersistedAttribute : Attribute
+    {
+    }
+
     public class SPJobState
     {
     }

@@ -55,6 +55,9 @@ namespace CALVERA.SharePoint.CacheRefresh.Tests
                 ExampleConfiguration loaded = manager.Load<ExampleConfiguration>();
                 Assert.NotSame(saved, loaded);
                 Assert.Equal("Saved", loaded.ExampleConfigurationName);
+                manager.Save<SharePrice>(new SharePriceNotFound());
+                HttpRuntime.Cache.Remove(manager.CacheKey);
+                Assert.IsType<SharePriceNotFound>(manager.Load<SharePrice>());
             }
         }
 
@@ -67,10 +70,14 @@ namespace CALVERA.SharePoint.CacheRefresh.Tests
                 CacheRefreshManager manager = new CacheRefreshManager(SPFarm.Local.GetChild<SPWebService>().WebApplications[0]);
                 Assert.True(manager.AddCache(new SPCacheConfigItem { CacheKey = "Api", Description = "API", CacheDependencyPath = session.File("Api"), CacheFrequency = 5, CacheEnabled = true }));
                 ICacheConfigItem item = manager.GetCache("api");
+                HttpContext.Current = new HttpContext(new HttpRequest(string.Empty, Session.Url, string.Empty), new HttpResponse(TextWriter.Null));
+                Assert.True(new CacheRefreshManager().GetCache("Api").Exists);
+                HttpContext.Current = null;
                 item.CacheFrequency = 90;
+                item.Description = null;
                 Assert.True(manager.UpdateCache(item));
                 Assert.True(manager.RebuildCacheTimerJobs());
-                Assert.IsType<SPHourlySchedule>(SPFarm.Local.TimerService.JobDefinitions.Single().Schedule);
+                Assert.Equal(90, Assert.IsType<SPMinuteSchedule>(SPFarm.Local.TimerService.JobDefinitions.Single().Schedule).Interval);
                 Assert.True(manager.GetCacheDependency("Api").Enabled);
                 Assert.True(manager.InvalidateCache("Api"));
                 Assert.Equal(2, SPFarm.Local.TimerService.JobDefinitions.Count());

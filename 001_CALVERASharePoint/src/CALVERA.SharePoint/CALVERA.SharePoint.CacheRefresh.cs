@@ -29,6 +29,7 @@ namespace CALVERA.SharePoint.CacheRefresh
         #region Construction
 
         public CacheRefreshManager()
+            : this(SPContext.Current.Site.WebApplication)
         {
         }
 
@@ -42,6 +43,7 @@ namespace CALVERA.SharePoint.CacheRefresh
             }
 
             _hostWebApplicationUrl = aSite.Url;
+            aSite.Dispose();
             _repository = new SPCacheConfigurationRepository(_hostWebApplicationUrl);
         }
 

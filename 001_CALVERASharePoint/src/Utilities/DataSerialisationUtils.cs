@@ -51,7 +51,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Utilities
         {
             if (string.IsNullOrEmpty(xml)) return default(T);
 
-            DataContractSerializer serializer = new DataContractSerializer(typeof(T));
+            DataContractSerializer serializer = new DataContractSerializer(typeof(T), typeof(T).Assembly.GetTypes().Where(t => typeof(T).IsAssignableFrom(t)));
             XmlReaderSettings settings = new XmlReaderSettings();
             using (StringReader textReader = new StringReader(xml))
             {

@@ -13,10 +13,10 @@ namespace CALVERA.SharePoint.CacheRefresh.Adapters
                    {
                       ListItemId = item.ID,
                       CacheKey = item.Title,
-                      Description = item["CALVERACacheDescription"].ToString(),
-                      CacheDependencyPath = item["CALVERACacheFileDependencyPath"].ToString(),
-                      CacheFrequency = Int32.Parse(item["CALVERACacheFrequency"].ToString()),
-                      CacheEnabled = item["CALVERACacheEnabled"].ToString().ToLower() == "true"
+                      Description = System.Convert.ToString(item["CALVERACacheDescription"]),
+                      CacheDependencyPath = System.Convert.ToString(item["CALVERACacheFileDependencyPath"]),
+                      CacheFrequency = System.Convert.ToInt32(item["CALVERACacheFrequency"]),
+                      CacheEnabled = System.Convert.ToString(item["CALVERACacheEnabled"]).ToLower() == "true"
                    };
       }
    }
@@ -27,10 +27,10 @@ namespace CALVERA.SharePoint.CacheRefresh.Adapters
       {
          this.ListItemId = item.ID;
          this.CacheKey = item.Title;
-         this.Description = item["CALVERACacheDescription"].ToString();
-         this.CacheDependencyPath = item["CALVERACacheFileDependencyPath"].ToString();
-         this.CacheFrequency = Int32.Parse(item["CALVERACacheFrequency"].ToString());
-         this.CacheEnabled = item["CALVERACacheEnabled"].ToString().ToLower() == "true";
+         this.Description = System.Convert.ToString(item["CALVERACacheDescription"]);
+         this.CacheDependencyPath = System.Convert.ToString(item["CALVERACacheFileDependencyPath"]);
+         this.CacheFrequency = System.Convert.ToInt32(item["CALVERACacheFrequency"]);
+         this.CacheEnabled = System.Convert.ToString(item["CALVERACacheEnabled"]).ToLower() == "true";
 
       }
       #region Implementation of ICacheConfigItem

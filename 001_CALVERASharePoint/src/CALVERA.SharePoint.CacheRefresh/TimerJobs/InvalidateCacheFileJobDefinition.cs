@@ -58,6 +58,7 @@ namespace CALVERA.SharePoint.CacheRefresh.TimerJobs
         private ILogger _logger = SharePointServiceLocator.GetCurrent().GetInstance<ILogger>();
         private const string CONST_CALVERA_CACHELOCATION = "CALVERA_TIMERJOB_PROPERTY_CACHEFILELOCATION";
         private string _jobName = "Cache Refresh Timer Job";
+        [Persisted]
         private string _jobDescription = "Timer job which updates a file, this can be used to invalidate a cache using file dependencies.";
         
 
@@ -147,9 +148,9 @@ namespace CALVERA.SharePoint.CacheRefresh.TimerJobs
             try
             {
                 SPSchedule schedule = null;
-                if (numberOfMinutes >= 60)
+                if (numberOfMinutes == 60)
                 {
-                    //An hour or more, we want to run this on the hour.
+                    //An hour, we want to run this on the hour.
                     schedule = new SPHourlySchedule() { BeginMinute = 0, EndMinute = 5 };
                 }
                 else
@@ -173,17 +174,19 @@ namespace CALVERA.SharePoint.CacheRefresh.TimerJobs
             var _log = SharePointServiceLocator.GetCurrent().GetInstance<ILogger>();
             try
             {
-                bool enabled = item["CALVERACacheEnabled"].ToString().ToLower() == "true";
+                bool enabled = string.Format("{0}", item["CALVERACacheEnabled"]).ToLower() == "true";
                 if (enabled)
                 {
                     string jobName = string.Format("Cache Refresh Job ({0})", item["Title"].ToString());
-                    string jobDescription = string.Format("{0}", item["CALVERACacheDescription"].ToString());
-                    string cacheFilePath = string.Format("{0}", item["CALVERACacheFileDependencyPath"].ToString());
+                    string jobDescription = string.Format("{0}", item["CALVERACacheDescription"]);
+                    string cacheFilePath = string.Format("{0}", item["CALVERACacheFileDependencyPath"]);
                     int numberOfMinutes = 0;
-                    int.TryParse(item["CALVERACacheFrequency"].ToString(), out numberOfMinutes);
+                    int.TryParse(string.Format("{0}", item["CALVERACacheFrequency"]), out numberOfMinutes);
                     if (numberOfMinutes > 0)
                     {
                         retVal = InvalidateCacheFileJobDefinition.Create(jobName, service, numberOfMinutes, cacheFilePath);
+                        retVal._jobDescription = jobDescription;
+                        retVal.Update(true);
                     }
                 }
             }
@@ -219,15 +222,17 @@ namespace CALVERA.SharePoint.CacheRefresh.TimerJobs
             var _log = SharePointServiceLocator.GetCurrent().GetInstance<ILogger>();
             try
             {
-                bool enabled = item["CALVERACacheEnabled"].ToString().ToLower() == "true";
+                bool enabled = string.Format("{0}", item["CALVERACacheEnabled"]).ToLower() == "true";
                 if (enabled)
                 {
                     DateTime runDt = DateTime.Now;
                     string jobName = string.Format("Cache Refresh Job ({0} - {1} @ {2})", item["Title"].ToString(), runDt.ToLongDateString(), runDt.ToLongTimeString());
-                    string jobDescription = string.Format("{0}", item["CALVERACacheDescription"].ToString());
-                    string cacheFilePath = string.Format("{0}", item["CALVERACacheFileDependencyPath"].ToString());
+                    string jobDescription = string.Format("{0}", item["CALVERACacheDescription"]);
+                    string cacheFilePath = string.Format("{0}", item["CALVERACacheFileDependencyPath"]);
 
                     retVal = InvalidateCacheFileJobDefinition.CreateOneTime(jobName, service, cacheFilePath);
+                    retVal._jobDescription = jobDescription;
+                    retVal.Update(true);
                 }
             }
             catch (Exception ex)
