@@ -118,7 +118,7 @@ namespace CALVERA.SharePoint.CacheRefresh
          }
          catch (Exception exception)
          {
-            logger.TraceToDeveloper(exception, 10000, TraceSeverity.High, "pelvaLio SharePoint/General");
+            logger.TraceToDeveloper(exception, 10000, TraceSeverity.High, Common.Constants.Logging.DefaultLoggingCategory);
             throw;
          }
          return result;
@@ -133,7 +133,7 @@ namespace CALVERA.SharePoint.CacheRefresh
       public static void OnItemCacheRemovedCallback(String key, Object value, CacheItemRemovedReason reason)
       {
          ILogger logger = SharePointServiceLocator.GetCurrent().GetInstance<ILogger>();
-         logger.TraceToDeveloper(String.Format("Cache Item Key: {0} Object: {1} Reason: {2}", key, value, reason), 0, TraceSeverity.Monitorable, "pelvaLio SharePoint/General");
+         logger.TraceToDeveloper(String.Format("Cache Item Key: {0} Object: {1} Reason: {2}", key, value, reason), 0, TraceSeverity.Monitorable, Common.Constants.Logging.DefaultLoggingCategory);
       }
 
       /// <summary>
@@ -154,7 +154,7 @@ namespace CALVERA.SharePoint.CacheRefresh
          cacheDateTime = DateTime.Now;
          // set to override the timer refresh.
          cacheTimeSpan = TimeSpan.FromMinutes(10);
-         logger.TraceToDeveloper(String.Format("Updating Cache Item Key: {0} Object: {1} Reason: {2}", key, cacheObject, reason), 0, TraceSeverity.Monitorable, "pelvaLio SharePoint/General");
+         logger.TraceToDeveloper(String.Format("Updating Cache Item Key: {0} Object: {1} Reason: {2}", key, cacheObject, reason), 0, TraceSeverity.Monitorable, Common.Constants.Logging.DefaultLoggingCategory);
       }
 
 
@@ -212,7 +212,7 @@ namespace CALVERA.SharePoint.CacheRefresh
                {
                   TimeSpan cacheExpiry = TimeSpan.FromMinutes(cacheDependency.CacheLifeTime);
                   DateTime absoluteExpiration = cacheExpiry.TotalMinutes > 0 ? DateTime.Now.Add(cacheExpiry) : Cache.NoAbsoluteExpiration;
-                  logger.TraceToDeveloper(String.Format("Adding {3} to Cache {0} for {1} Minutes, Expires at {2}", cacheKey, cacheExpiry.TotalMinutes, absoluteExpiration.ToLongTimeString(), configuration.GetType()), 0, TraceSeverity.Monitorable, "pelvaLio SharePoint/General");
+                  logger.TraceToDeveloper(String.Format("Adding {3} to Cache {0} for {1} Minutes, Expires at {2}", cacheKey, cacheExpiry.TotalMinutes, absoluteExpiration.ToLongTimeString(), configuration.GetType()), 0, TraceSeverity.Monitorable, Common.Constants.Logging.DefaultLoggingCategory);
                   _cache.Insert(cacheKey, configuration, cacheDependency, absoluteExpiration, Cache.NoSlidingExpiration, CacheItemPriority.Normal, CacheItemRemoved);
                   result = true;
                }
@@ -254,7 +254,7 @@ namespace CALVERA.SharePoint.CacheRefresh
            }
            else
            {
-              logger.TraceToDeveloper("Warning Cache Configuration List Not Found", 0, TraceSeverity.Medium, "pelvaLio SharePoint/General");
+              logger.TraceToDeveloper("Warning Cache Configuration List Not Found", 0, TraceSeverity.Medium, Common.Constants.Logging.DefaultLoggingCategory);
            }
          }
          catch (Exception)

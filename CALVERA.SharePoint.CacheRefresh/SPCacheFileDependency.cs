@@ -107,7 +107,7 @@ namespace CALVERA.SharePoint.CacheRefresh
             catch (FileNotFoundException fEx)
             {
                 _logger = SharePointServiceLocator.GetCurrent().GetInstance<ILogger>();
-                _logger.TraceToDeveloper(fEx, 0, TraceSeverity.High, "pelvaLio SharePoint/General");
+                _logger.TraceToDeveloper(fEx, 0, TraceSeverity.High, Common.Constants.Logging.DefaultLoggingCategory);
                 configItem = new SPCacheConfigItemNotFound();
             }
             return configItem;

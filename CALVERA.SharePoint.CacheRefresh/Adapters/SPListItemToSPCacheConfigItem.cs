@@ -13,10 +13,10 @@ namespace CALVERA.SharePoint.CacheRefresh.Adapters
                    {
                       ListItemId = item.ID,
                       CacheKey = item.Title,
-                      Description = System.Convert.ToString(item["CALVERACacheDescription"]),
-                      CacheDependencyPath = System.Convert.ToString(item["CALVERACacheFileDependencyPath"]),
-                      CacheFrequency = System.Convert.ToInt32(item["CALVERACacheFrequency"]),
-                      CacheEnabled = System.Convert.ToString(item["CALVERACacheEnabled"]).ToLower() == "true"
+                      Description = System.Convert.ToString(item[Common.Constants.Fields.CacheDescription]),
+                      CacheDependencyPath = System.Convert.ToString(item[Common.Constants.Fields.CacheFileDependencyPath]),
+                      CacheFrequency = System.Convert.ToInt32(item[Common.Constants.Fields.CacheFrequency]),
+                      CacheEnabled = System.Convert.ToString(item[Common.Constants.Fields.CacheEnabled]).ToLower() == "true"
                    };
       }
    }
@@ -27,10 +27,10 @@ namespace CALVERA.SharePoint.CacheRefresh.Adapters
       {
          this.ListItemId = item.ID;
          this.CacheKey = item.Title;
-         this.Description = System.Convert.ToString(item["CALVERACacheDescription"]);
-         this.CacheDependencyPath = System.Convert.ToString(item["CALVERACacheFileDependencyPath"]);
-         this.CacheFrequency = System.Convert.ToInt32(item["CALVERACacheFrequency"]);
-         this.CacheEnabled = System.Convert.ToString(item["CALVERACacheEnabled"]).ToLower() == "true";
+         this.Description = System.Convert.ToString(item[Common.Constants.Fields.CacheDescription]);
+         this.CacheDependencyPath = System.Convert.ToString(item[Common.Constants.Fields.CacheFileDependencyPath]);
+         this.CacheFrequency = System.Convert.ToInt32(item[Common.Constants.Fields.CacheFrequency]);
+         this.CacheEnabled = System.Convert.ToString(item[Common.Constants.Fields.CacheEnabled]).ToLower() == "true";
 
       }
       #region Implementation of ICacheConfigItem

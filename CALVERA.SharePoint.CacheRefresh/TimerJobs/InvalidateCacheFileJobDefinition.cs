@@ -81,7 +81,7 @@ namespace CALVERA.SharePoint.CacheRefresh.TimerJobs
             
             
             _logger.TraceToDeveloper(string.Format("InvalidateCacheFileJobDefinition::Execute(State: {0}) Enter",
-                jobState.ToString()), 0, TraceSeverity.Verbose, "pelvaLio SharePoint/General");
+                jobState.ToString()), 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
             using (var mScope = new SPMonitoredScope("InvalidateCacheFileJobDefinition::Execute"))
             {
                 try
@@ -92,7 +92,7 @@ namespace CALVERA.SharePoint.CacheRefresh.TimerJobs
                     if (!File.Exists(CacheDependencyFilePath))
                     {
                         _logger.TraceToDeveloper(string.Format("File {0} does not exist attempting to create", 
-                            CacheDependencyFilePath), 0, TraceSeverity.Verbose, "pelvaLio SharePoint/General");
+                            CacheDependencyFilePath), 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
                         using (
                             StreamWriter sw = File.CreateText(CacheDependencyFilePath)
                             )
@@ -100,7 +100,7 @@ namespace CALVERA.SharePoint.CacheRefresh.TimerJobs
                             sw.Close();
                         }
                         _logger.TraceToDeveloper(string.Format("File {0} Created as did not exist.",
-                                CacheDependencyFilePath), 0, TraceSeverity.Monitorable, "pelvaLio SharePoint/General");
+                                CacheDependencyFilePath), 0, TraceSeverity.Monitorable, Common.Constants.Logging.DefaultLoggingCategory);
                     }
 
                     using (
@@ -111,7 +111,7 @@ namespace CALVERA.SharePoint.CacheRefresh.TimerJobs
                         sw.WriteLine(content);
                         sw.Close();
 
-                        _logger.TraceToDeveloper(string.Format("Updated {0} with {1}", CacheDependencyFilePath, content), 0, TraceSeverity.Monitorable, "pelvaLio SharePoint/General");
+                        _logger.TraceToDeveloper(string.Format("Updated {0} with {1}", CacheDependencyFilePath, content), 0, TraceSeverity.Monitorable, Common.Constants.Logging.DefaultLoggingCategory);
                     }
                     
                     progress = 100;
@@ -120,24 +120,24 @@ namespace CALVERA.SharePoint.CacheRefresh.TimerJobs
                     _logger.TraceToDeveloper(
                         string.Format("Completed {0} Next Run {1} @ {2}"
                                 , this.DisplayName, nextRunTime.ToLongDateString(), nextRunTime.ToLongTimeString())
-                            , 0, TraceSeverity.Monitorable, "pelvaLio SharePoint/General");
+                            , 0, TraceSeverity.Monitorable, Common.Constants.Logging.DefaultLoggingCategory);
                 }
                 catch (System.IO.FileNotFoundException ex)
                 {
                     
-                    _logger.LogToOperations(ex, 10000, EventSeverity.Error, "pelvaLio SharePoint/General");
+                    _logger.LogToOperations(ex, 10000, EventSeverity.Error, Common.Constants.Logging.DefaultLoggingCategory);
                     throw ex;
 
                 }
                 catch (Exception ex)
                 {
-                    _logger.TraceToDeveloper(ex, 10000, TraceSeverity.Unexpected, "pelvaLio SharePoint/General");
-                    _logger.LogToOperations(ex, 10000, EventSeverity.Error, "pelvaLio SharePoint/General");
+                    _logger.TraceToDeveloper(ex, 10000, TraceSeverity.Unexpected, Common.Constants.Logging.DefaultLoggingCategory);
+                    _logger.LogToOperations(ex, 10000, EventSeverity.Error, Common.Constants.Logging.DefaultLoggingCategory);
                     throw ex;
                 }
 
             }
-            _logger.TraceToDeveloper(string.Format("InvalidateCacheFileJobDefinition::Execute() Exit"), 0, TraceSeverity.Verbose, "pelvaLio SharePoint/General");
+            _logger.TraceToDeveloper(string.Format("InvalidateCacheFileJobDefinition::Execute() Exit"), 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
         }
 
         #region Create
@@ -174,14 +174,14 @@ namespace CALVERA.SharePoint.CacheRefresh.TimerJobs
             var _log = SharePointServiceLocator.GetCurrent().GetInstance<ILogger>();
             try
             {
-                bool enabled = string.Format("{0}", item["CALVERACacheEnabled"]).ToLower() == "true";
+                bool enabled = string.Format("{0}", item[Common.Constants.Fields.CacheEnabled]).ToLower() == "true";
                 if (enabled)
                 {
-                    string jobName = string.Format("Cache Refresh Job ({0})", item["Title"].ToString());
-                    string jobDescription = string.Format("{0}", item["CALVERACacheDescription"]);
-                    string cacheFilePath = string.Format("{0}", item["CALVERACacheFileDependencyPath"]);
+                    string jobName = string.Format("Cache Refresh Job ({0})", item[Common.Constants.Fields.Title].ToString());
+                    string jobDescription = string.Format("{0}", item[Common.Constants.Fields.CacheDescription]);
+                    string cacheFilePath = string.Format("{0}", item[Common.Constants.Fields.CacheFileDependencyPath]);
                     int numberOfMinutes = 0;
-                    int.TryParse(string.Format("{0}", item["CALVERACacheFrequency"]), out numberOfMinutes);
+                    int.TryParse(string.Format("{0}", item[Common.Constants.Fields.CacheFrequency]), out numberOfMinutes);
                     if (numberOfMinutes > 0)
                     {
                         retVal = InvalidateCacheFileJobDefinition.Create(jobName, service, numberOfMinutes, cacheFilePath);
@@ -192,7 +192,7 @@ namespace CALVERA.SharePoint.CacheRefresh.TimerJobs
             }
             catch (Exception ex)
             {
-                _log.TraceToDeveloper(ex,10000, TraceSeverity.Unexpected, "pelvaLio SharePoint/General");
+                _log.TraceToDeveloper(ex,10000, TraceSeverity.Unexpected, Common.Constants.Logging.DefaultLoggingCategory);
                 throw;
             }
             return retVal;
@@ -222,13 +222,13 @@ namespace CALVERA.SharePoint.CacheRefresh.TimerJobs
             var _log = SharePointServiceLocator.GetCurrent().GetInstance<ILogger>();
             try
             {
-                bool enabled = string.Format("{0}", item["CALVERACacheEnabled"]).ToLower() == "true";
+                bool enabled = string.Format("{0}", item[Common.Constants.Fields.CacheEnabled]).ToLower() == "true";
                 if (enabled)
                 {
                     DateTime runDt = DateTime.Now;
-                    string jobName = string.Format("Cache Refresh Job ({0} - {1} @ {2})", item["Title"].ToString(), runDt.ToLongDateString(), runDt.ToLongTimeString());
-                    string jobDescription = string.Format("{0}", item["CALVERACacheDescription"]);
-                    string cacheFilePath = string.Format("{0}", item["CALVERACacheFileDependencyPath"]);
+                    string jobName = string.Format("Cache Refresh Job ({0} - {1} @ {2})", item[Common.Constants.Fields.Title].ToString(), runDt.ToLongDateString(), runDt.ToLongTimeString());
+                    string jobDescription = string.Format("{0}", item[Common.Constants.Fields.CacheDescription]);
+                    string cacheFilePath = string.Format("{0}", item[Common.Constants.Fields.CacheFileDependencyPath]);
 
                     retVal = InvalidateCacheFileJobDefinition.CreateOneTime(jobName, service, cacheFilePath);
                     retVal._jobDescription = jobDescription;
@@ -237,7 +237,7 @@ namespace CALVERA.SharePoint.CacheRefresh.TimerJobs
             }
             catch (Exception ex)
             {
-                _log.TraceToDeveloper(ex, 10000, TraceSeverity.Unexpected, "pelvaLio SharePoint/General");
+                _log.TraceToDeveloper(ex, 10000, TraceSeverity.Unexpected, Common.Constants.Logging.DefaultLoggingCategory);
                 throw;
             }
             return retVal;
@@ -269,7 +269,7 @@ namespace CALVERA.SharePoint.CacheRefresh.TimerJobs
             }
             catch (Exception ex)
             {
-                _log.TraceToDeveloper(ex, 10000, TraceSeverity.Unexpected, "pelvaLio SharePoint/General");
+                _log.TraceToDeveloper(ex, 10000, TraceSeverity.Unexpected, Common.Constants.Logging.DefaultLoggingCategory);
                 throw;
             }
             return retVal;

@@ -40,8 +40,8 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.CacheConfiguration
 
                     var siteLevelFeatures = new System.Collections.Generic.List<Guid>
                     {
-                        new Guid("DE10D09D-DC7D-4CC3-8CB6-9D296526719C"),
-                        new Guid("C59E7F07-9B58-4DC5-AF2C-E4377CF33C36")
+                        new Guid(Common.Constants.Lists.CacheListFeatureId),
+                        new Guid(Common.Constants.Features.CacheListSettingsFeatureId)
                     };
 
                     foreach (Guid activateFeature in siteLevelFeatures)
@@ -110,7 +110,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.CacheConfiguration
 
                     var siteLevelFeatures = new System.Collections.Generic.List<Guid>
                     {
-                        new Guid("C59E7F07-9B58-4DC5-AF2C-E4377CF33C36")
+                        new Guid(Common.Constants.Features.CacheListSettingsFeatureId)
                     };
 
                     foreach (Guid deActivateFeature in siteLevelFeatures)

@@ -30,7 +30,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.CacheConfiguration
       /// <param name="properties">An <see cref="T:Microsoft.SharePoint.SPFeatureReceiverProperties"/> object that represents the properties of the event.</param>
       public override void FeatureActivated(SPFeatureReceiverProperties properties)
       {
-         _logger.TraceToDeveloper("CacheConfigurationEventReceiver::FeatureActivated() Enter", 0, TraceSeverity.Verbose, "pelvaLio SharePoint/General");
+         _logger.TraceToDeveloper("CacheConfigurationEventReceiver::FeatureActivated() Enter", 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
          SPWebApplication parent = properties.Feature.Parent as SPWebApplication;
 
          SPSite rootSite = parent.Sites.FirstOrDefault();
@@ -49,8 +49,8 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.CacheConfiguration
                // list of the  sub features to activate when this feature is actvated. 
                List<Guid> subfeatures = new List<Guid>()
                                      {
-                                        new Guid("de10d09d-dc7d-4cc3-8cb6-9d296526719c"),
-                                        new Guid("c59e7f07-9b58-4dc5-af2c-e4377cf33c36"),
+                                        new Guid(Common.Constants.Lists.CacheListFeatureId),
+                                        new Guid(Common.Constants.Features.CacheListSettingsFeatureId),
                                      };
                foreach (Guid activateFeature in subfeatures)
                {
@@ -68,7 +68,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.CacheConfiguration
                   }
                   if (feature == null)
                   {
-                     _logger.TraceToDeveloper(string.Format("Activating Cache Configuration Sub Features {0} on {1}", featureDefinition.DisplayName, rootSite), 0, TraceSeverity.Verbose, "pelvaLio SharePoint/General");
+                     _logger.TraceToDeveloper(string.Format("Activating Cache Configuration Sub Features {0} on {1}", featureDefinition.DisplayName, rootSite), 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
                      
                      switch (featureDefinition.Scope)
                      {
@@ -84,7 +84,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.CacheConfiguration
             }
          });
          rootSite.Dispose();
-         _logger.TraceToDeveloper("CacheConfigurationEventReceiver::FeatureActivated() Exit", 0, TraceSeverity.Verbose, "pelvaLio SharePoint/General");
+         _logger.TraceToDeveloper("CacheConfigurationEventReceiver::FeatureActivated() Exit", 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
       }
 
       /// <summary>
@@ -93,7 +93,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.CacheConfiguration
       /// <param name="properties">An <see cref="T:Microsoft.SharePoint.SPFeatureReceiverProperties"/> object that represents the properties of the event.</param>
       public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
       {
-         _logger.TraceToDeveloper("CacheConfigurationEventReceiver::FeatureActivated() Enter", 0, TraceSeverity.Verbose, "pelvaLio SharePoint/General");
+         _logger.TraceToDeveloper("CacheConfigurationEventReceiver::FeatureActivated() Enter", 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
          SPWebApplication parent = properties.Feature.Parent as SPWebApplication;
 
          SPSite rootSite = parent.Sites.FirstOrDefault();
@@ -112,7 +112,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.CacheConfiguration
                // list of the  sub features to deactivate when this feature is deactivated. 
                List<Guid> subfeatures = new List<Guid>()
                                      {
-                                        new Guid("c59e7f07-9b58-4dc5-af2c-e4377cf33c36"),
+                                        new Guid(Common.Constants.Features.CacheListSettingsFeatureId),
                                      };
                foreach (Guid deActivateFeature in subfeatures)
                {
@@ -130,7 +130,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.CacheConfiguration
                   }
                   if (feature != null)
                   {
-                     _logger.TraceToDeveloper(string.Format("Deactivating Cache Configuration Sub Features {0} on {1}", featureDefinition.DisplayName, rootSite), 0, TraceSeverity.Verbose, "pelvaLio SharePoint/General");
+                     _logger.TraceToDeveloper(string.Format("Deactivating Cache Configuration Sub Features {0} on {1}", featureDefinition.DisplayName, rootSite), 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
                      
                      switch (featureDefinition.Scope)
                      {
@@ -146,7 +146,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.CacheConfiguration
             }
          });
          rootSite.Dispose();
-         _logger.TraceToDeveloper("CacheConfigurationEventReceiver::FeatureActivated() Exit", 0, TraceSeverity.Verbose, "pelvaLio SharePoint/General");
+         _logger.TraceToDeveloper("CacheConfigurationEventReceiver::FeatureActivated() Exit", 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
       }
    }
 }
