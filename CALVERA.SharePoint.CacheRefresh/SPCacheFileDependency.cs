@@ -68,34 +68,28 @@ namespace CALVERA.SharePoint.CacheRefresh
 
         public static ICacheConfigItem ResolveCacheFilePath(string cacheWebHostUrl, string cacheKey)
         {
-            ILogger _logger;
-            
-            SPSecurity.CodeToRunElevated run = null;
             ICacheConfigItem configItem = new SPCacheConfigItemNotFound();
             try
             {
-                if(run == null)
-                    run = new SPSecurity.CodeToRunElevated(() =>
+                SPSecurity.RunWithElevatedPrivileges(() =>
+                {
+                    using (var repo = new SPCacheConfigurationRepository(cacheWebHostUrl))
                     {
-                        using (var repo = new SPCacheConfigurationRepository(cacheWebHostUrl))
+                        var ci = repo.Get(cacheKey);
+
+                        //Validate the Cache File & URL Path
+                        if (ci.Exists)
                         {
-                            var ci = repo.Get(cacheKey);
+                            configItem = ci;
 
-                            //Validate the Cache File & URL Path
-                            if (ci.Exists)
+                            if (!File.Exists(configItem.CacheDependencyPath))
                             {
-                                configItem = ci;
-
-                                if (!File.Exists(configItem.CacheDependencyPath))
-                                {
-                                    throw new FileNotFoundException("Unable to setup Cache Dependency, Cache File Not Found",
-                                        configItem.CacheDependencyPath);
-                                }
+                                throw new FileNotFoundException("Unable to setup Cache Dependency, Cache File Not Found",
+                                    configItem.CacheDependencyPath);
                             }
                         }
-                    });
-
-                SPSecurity.RunWithElevatedPrivileges(run);
+                    }
+                });
 
                 if (string.IsNullOrEmpty(configItem.CacheDependencyPath))
                 {
@@ -106,8 +100,8 @@ namespace CALVERA.SharePoint.CacheRefresh
             }
             catch (FileNotFoundException fEx)
             {
-                _logger = SharePointServiceLocator.GetCurrent().GetInstance<ILogger>();
-                _logger.TraceToDeveloper(fEx, 0, TraceSeverity.High, Common.Constants.Logging.DefaultLoggingCategory);
+                ILogger logger = SharePointServiceLocator.GetCurrent().GetInstance<ILogger>();
+                logger.TraceToDeveloper(fEx, 0, TraceSeverity.High, Common.Constants.Logging.DefaultLoggingCategory);
                 configItem = new SPCacheConfigItemNotFound();
             }
             return configItem;

@@ -30,8 +30,7 @@ namespace CALVERA.SharePoint.CacheRefresh.PowerShell
                 this.SkipProcessCurrentRecord();
             }
 
-            string webUrl = Url;
-            Uri webUri = new Uri(webUrl);
+            Uri webUri = new Uri(Url);
 
             // check URL resolves to at least a SPSite
             using (var site = new SPSite(webUri.ToString()))

@@ -75,17 +75,15 @@ namespace CALVERA.SharePoint.CacheRefresh.Examples.Configuration
         {
             get
             {
-                ExampleConfiguration result = Load<ExampleConfiguration>();
-                return result;
+                return Load<ExampleConfiguration>();
             }
             set
             {
                 // Sanity Checking
-                ExampleConfiguration item = value as ExampleConfiguration;
-                if (item != null)
+                if (value != null)
                 {
-                    item.Modified = DateTime.Now;
-                    Save<ExampleConfiguration>(item);
+                    value.Modified = DateTime.Now;
+                    Save<ExampleConfiguration>(value);
                 }
                 else
                 {

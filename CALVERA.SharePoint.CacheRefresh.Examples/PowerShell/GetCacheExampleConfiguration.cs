@@ -39,8 +39,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Examples.PowerShell
             }
 
             ExampleConfigurationManager cacheConfigurationManager = new ExampleConfigurationManager(Url);
-            List<ExampleConfiguration> results = new List<ExampleConfiguration>() { cacheConfigurationManager.Configuration };
-            return results;
+            return new List<ExampleConfiguration>() { cacheConfigurationManager.Configuration };
 
         }
     }

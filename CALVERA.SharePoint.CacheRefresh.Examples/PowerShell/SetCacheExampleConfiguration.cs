@@ -39,8 +39,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Examples.PowerShell
                 SkipProcessCurrentRecord();
             }
 
-            string server = this.Url;
-            Uri hostPath = new Uri(server);
+            Uri hostPath = new Uri(this.Url);
 
             ExampleConfigurationManager cacheConfigurationManager = new ExampleConfigurationManager(hostPath.ToString());
             cacheConfigurationManager.Configuration = Configuration;

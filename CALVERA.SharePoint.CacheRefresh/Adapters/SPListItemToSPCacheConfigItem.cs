@@ -53,8 +53,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Adapters
 
       public static ICacheConfigItem Convert(SPListItem item)
       {
-         ICacheConfigItem result = new SPListItemToICacheConfigItemAdapter(item);
-         return result;
+         return new SPListItemToICacheConfigItemAdapter(item);
       }
    }
 }

@@ -52,13 +52,10 @@ namespace CALVERA.SharePoint.CacheRefresh.Entities
         {
             get
             {
-                bool retVal = false;
-                retVal = ListItemId > 0;
-                return retVal;
+                return ListItemId > 0;
             }
             set
             {
-                ;
             }
         }
 

@@ -44,9 +44,7 @@ namespace CALVERA.SharePoint.CacheRefresh.PowerShell
                 SkipProcessCurrentRecord();
             }
             
-            var webAppURI = this.Url;
-
-            Uri uri = new Uri(webAppURI);
+            Uri uri = new Uri(this.Url);
                         
             using (var webApp = new SPSite(uri.ToString()))
             {

@@ -51,9 +51,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Repositories
 
         public static SPCacheConfigurationRepository GetInstance(SPSite site)
         {
-            SPCacheConfigurationRepository instance = new SPCacheConfigurationRepository(site.Url);
-
-            return instance;
+            return new SPCacheConfigurationRepository(site.Url);
         }
 
         #endregion
@@ -62,7 +60,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Repositories
 
         public IList<ICacheConfigItem> GetAll()
         {
-            IList<SPCacheConfigItem> cacheItems = new List<SPCacheConfigItem>();
+            IList<ICacheConfigItem> cacheItems = new List<ICacheConfigItem>();
 
             foreach (SPListItem configurationItem in _list.Items)
             {
@@ -70,7 +68,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Repositories
                 cacheItems.Add(newCacheItem);
             }
 
-            return cacheItems.OfType<ICacheConfigItem>().ToList();
+            return cacheItems;
 
         }
 
@@ -78,10 +76,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Repositories
         {
             _logger.TraceToDeveloper(string.Format("SPCacheConfigurationRepository::Get(Cache Key: {0}) Enter", cacheKey), 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
 
-            ICacheConfigItem cacheConfigItemFound = null;
-
-            IList<ICacheConfigItem> allItems = GetAll();
-            cacheConfigItemFound = allItems.FirstOrDefault(c => c.CacheKey.Equals(cacheKey, StringComparison.InvariantCultureIgnoreCase));
+            ICacheConfigItem cacheConfigItemFound = GetAll().FirstOrDefault(c => c.CacheKey.Equals(cacheKey, StringComparison.InvariantCultureIgnoreCase));
 
             if (cacheConfigItemFound == null)
             {
@@ -98,15 +93,14 @@ namespace CALVERA.SharePoint.CacheRefresh.Repositories
 
             SPListItem cachedListItem = null;
 
-            ICacheConfigItem cachedConfigItem = null;
-            cachedConfigItem = Get(cacheKey);
+            ICacheConfigItem cachedConfigItem = Get(cacheKey);
 
             if (cachedConfigItem.Exists)
             {
                 cachedListItem = _list.Items.GetItemById(cachedConfigItem.ListItemId);
             }
 
-            _logger.TraceToDeveloper(string.Format("SPCacheConfigurationRepository::GetListItem() Exit"), 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
+            _logger.TraceToDeveloper("SPCacheConfigurationRepository::GetListItem() Exit", 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
             return cachedListItem;
         }
 
@@ -153,7 +147,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Repositories
                 throw;
             }
 
-            _logger.TraceToDeveloper(string.Format("SPCacheConfigurationRepository::Add() Exit", cacheKey), 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
+            _logger.TraceToDeveloper("SPCacheConfigurationRepository::Add() Exit", 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
             return cacheConfigItem;
         }
 
@@ -216,7 +210,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Repositories
 
             cacheConfigItem = SPListItemToSPCacheConfigItem.Convert(cachedListItem);
 
-            _logger.TraceToDeveloper(string.Format("SPCacheConfigurationRepository::Update() Exit", configItem.CacheKey), 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
+            _logger.TraceToDeveloper("SPCacheConfigurationRepository::Update() Exit", 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
 
             return cacheConfigItem;
 

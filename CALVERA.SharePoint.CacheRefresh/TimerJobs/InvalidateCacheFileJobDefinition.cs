@@ -82,12 +82,11 @@ namespace CALVERA.SharePoint.CacheRefresh.TimerJobs
             
             _logger.TraceToDeveloper(string.Format("InvalidateCacheFileJobDefinition::Execute(State: {0}) Enter",
                 jobState.ToString()), 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
-            using (var mScope = new SPMonitoredScope("InvalidateCacheFileJobDefinition::Execute"))
+            using (new SPMonitoredScope("InvalidateCacheFileJobDefinition::Execute"))
             {
                 try
                 {
-                    int progress = 0;
-                    base.UpdateProgress(progress);
+                    base.UpdateProgress(0);
 
                     if (!File.Exists(CacheDependencyFilePath))
                     {
@@ -114,8 +113,7 @@ namespace CALVERA.SharePoint.CacheRefresh.TimerJobs
                         _logger.TraceToDeveloper(string.Format("Updated {0} with {1}", CacheDependencyFilePath, content), 0, TraceSeverity.Monitorable, Common.Constants.Logging.DefaultLoggingCategory);
                     }
                     
-                    progress = 100;
-                    base.UpdateProgress(progress);
+                    base.UpdateProgress(100);
                     DateTime nextRunTime = this.Schedule.NextOccurrence(DateTime.Now);
                     _logger.TraceToDeveloper(
                         string.Format("Completed {0} Next Run {1} @ {2}"
@@ -137,7 +135,7 @@ namespace CALVERA.SharePoint.CacheRefresh.TimerJobs
                 }
 
             }
-            _logger.TraceToDeveloper(string.Format("InvalidateCacheFileJobDefinition::Execute() Exit"), 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
+            _logger.TraceToDeveloper("InvalidateCacheFileJobDefinition::Execute() Exit", 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
         }
 
         #region Create

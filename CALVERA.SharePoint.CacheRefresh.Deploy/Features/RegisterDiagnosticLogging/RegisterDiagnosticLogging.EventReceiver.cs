@@ -31,7 +31,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.RegisterDiagnosticLogging
             {
                 RegisterLoggingCategories();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -44,7 +44,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.RegisterDiagnosticLogging
             {
                 UnregisterLoggingCategories();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -102,13 +102,13 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.RegisterDiagnosticLogging
                 }
                 areas.SaveConfiguration();
 
-                logger.TraceToDeveloper(String.Format("Registered the SharePoint Patterns and Practice Logging Configuration", 10000));
-                logger.LogToOperations(String.Format("Registered the SharePoint Patterns and Practices Logging", new object[0]),
+                logger.TraceToDeveloper("Registered the SharePoint Patterns and Practice Logging Configuration");
+                logger.LogToOperations("Registered the SharePoint Patterns and Practices Logging",
                     EventSeverity.Information);
 
                 result = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -154,11 +154,11 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.RegisterDiagnosticLogging
                     logger.TraceToDeveloper(String.Format("Saving Diagnostic Areas {0}", area.Name), TraceSeverity.Monitorable);
                 }
 
-                logger.TraceToDeveloper(String.Format("Unregistered the SharePoint Diagnostics Logging Configuration", 10000));
+                logger.TraceToDeveloper("Unregistered the SharePoint Diagnostics Logging Configuration");
 
                 result = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -166,17 +166,15 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.RegisterDiagnosticLogging
             return result;
         }
 
-        internal Microsoft.SharePoint.Administration.SPDiagnosticsArea GetDiagnosticsArea(string areaName)
+        internal SPDiagnosticsArea GetDiagnosticsArea(string areaName)
         {
-            Microsoft.SharePoint.Administration.SPDiagnosticsArea result = null;
+            SPDiagnosticsArea result = null;
 
             try
             {
-                DiagnosticsService spDiag = DiagnosticsService.Local;
-
-                result = spDiag.Areas.SingleOrDefault(a => a.Name == areaName);
+                result = DiagnosticsService.Local.Areas.SingleOrDefault(a => a.Name == areaName);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -190,14 +188,13 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.RegisterDiagnosticLogging
 
             try
             {
-                Microsoft.SharePoint.Administration.SPDiagnosticsArea area = null;
-                area = GetDiagnosticsArea(sharePointLoggingArea);
+                SPDiagnosticsArea area = GetDiagnosticsArea(sharePointLoggingArea);
                 if (area != null)
                 {
                     result = area.Categories.SingleOrDefault(c => c.Name == categoryName);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }
@@ -217,7 +214,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.RegisterDiagnosticLogging
                     result = String.Format("{0}/{1}", ct.Area.Name, ct.Name);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 throw;
             }

@@ -16,7 +16,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Examples.Features.CacheObjectExample
             // Grab the Web Application
             SPSite site = properties.Feature.Parent as SPSite;
             SPWebApplication webApplication = site.WebApplication;
-            CacheExampleObject cacheExample = new CacheExampleObject(webApplication);
+            new CacheExampleObject(webApplication);
         }
     }
 }

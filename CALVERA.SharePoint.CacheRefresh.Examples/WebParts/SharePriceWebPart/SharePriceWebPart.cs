@@ -79,7 +79,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Examples.WebParts.SharePriceWebPart
                 // Lookup the Stock Value
 
                 lblStockPriceName = new Label();
-                lblStockPriceName.Text = string.Format("Stock Name");
+                lblStockPriceName.Text = "Stock Name";
                 lblStockPriceName.ID = "lblStockPriceName";
                 Controls.Add(lblStockPriceName);
 

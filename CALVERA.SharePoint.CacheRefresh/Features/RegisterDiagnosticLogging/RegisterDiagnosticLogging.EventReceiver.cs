@@ -98,11 +98,8 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.RegisterDiagnosticLogging
                     areas.Add(logArea);
                 }
                 areas.SaveConfiguration();
-                logger.TraceToDeveloper(
-                    string.Format("Registered the SharePoint Patterns and Practice Logging Configuration"));
-                logger.LogToOperations(
-                    string.Format("Registered the SharePoint Patterns and Practices Logging"),
-                    EventSeverity.Information);
+                logger.TraceToDeveloper("Registered the SharePoint Patterns and Practice Logging Configuration");
+                logger.LogToOperations("Registered the SharePoint Patterns and Practices Logging", EventSeverity.Information);
                 retVal = true;
             }
             catch (Exception)
@@ -153,8 +150,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Features.RegisterDiagnosticLogging
                     logger.TraceToDeveloper(string.Format("Saving Diagnostic Areas {0}", logArea.Name), TraceSeverity.Monitorable);
                 }
 
-                logger.TraceToDeveloper(
-                    string.Format("Unregistered the SharePoint Diagnostics Logging Configuration"));
+                logger.TraceToDeveloper("Unregistered the SharePoint Diagnostics Logging Configuration");
                 retVal = true;
             }
             catch (Exception)
