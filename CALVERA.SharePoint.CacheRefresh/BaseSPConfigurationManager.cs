@@ -37,14 +37,14 @@ namespace CALVERA.SharePoint.CacheRefresh
                     throw new SecurityException("User does not have access to save Farm Property Bag.");
                 }
 
-                string serizliedData = DataSerialisationUtils.Serialize(configuration);
+                string serializedData = DataSerialisationUtils.Serialize(configuration);
                 IPropertyBag propBag = configManager.GetPropertyBag(ConfigLevel.CurrentSPFarm);
 
                 // delete existing value
                 configManager.RemoveKeyFromPropertyBag(ConfigurationStorageKey, propBag);
 
                 // create new value
-                configManager.SetInPropertyBag(ConfigurationStorageKey, serizliedData, propBag);
+                configManager.SetInPropertyBag(ConfigurationStorageKey, serializedData, propBag);
 
                 // store object in cache
                 AddToCache(configuration);
@@ -94,9 +94,9 @@ namespace CALVERA.SharePoint.CacheRefresh
                     {
                         try
                         {
-                            string serizliedData = configManager.GetFromPropertyBag<string>(ConfigurationStorageKey, propBag);
+                            string serializedData = configManager.GetFromPropertyBag<string>(ConfigurationStorageKey, propBag);
 
-                            result = DataSerialisationUtils.Deserialize<T>(serizliedData);
+                            result = DataSerialisationUtils.Deserialize<T>(serializedData);
 
                             AddToCache<T>(result);
                         }

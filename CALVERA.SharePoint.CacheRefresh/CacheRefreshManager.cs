@@ -61,11 +61,11 @@ namespace CALVERA.SharePoint.CacheRefresh
         {
             _logger.TraceToDeveloper(string.Format("CacheManager::GetCache(Cache Key: {0}) Enter", cacheKey), 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
 
-            ICacheConfigItem cachecConfigItem = new SPCacheConfigItemNotFound();
+            ICacheConfigItem cacheConfigItem = new SPCacheConfigItemNotFound();
 
             try
             {
-                cachecConfigItem = _repository.Get(cacheKey);
+                cacheConfigItem = _repository.Get(cacheKey);
             }
             catch (Exception ex)
             {
@@ -73,8 +73,8 @@ namespace CALVERA.SharePoint.CacheRefresh
                 throw;
             }
 
-            _logger.TraceToDeveloper(string.Format("CacheManager::GetCache(Exists: {0}) Exit", cachecConfigItem.Exists), 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
-            return cachecConfigItem;
+            _logger.TraceToDeveloper(string.Format("CacheManager::GetCache(Exists: {0}) Exit", cacheConfigItem.Exists), 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
+            return cacheConfigItem;
         }
 
         public bool AddCache(ICacheConfigItem item)
@@ -85,9 +85,9 @@ namespace CALVERA.SharePoint.CacheRefresh
 
             try
             {
-                ICacheConfigItem cachecConfigItem = _repository.Add(item.CacheKey, item.Description, item.CacheDependencyPath, item.CacheFrequency, item.CacheEnabled);
+                ICacheConfigItem cacheConfigItem = _repository.Add(item.CacheKey, item.Description, item.CacheDependencyPath, item.CacheFrequency, item.CacheEnabled);
 
-                if (cachecConfigItem != null && cachecConfigItem.Exists)
+                if (cacheConfigItem != null && cacheConfigItem.Exists)
                 {
                     success = true;
                 }
@@ -131,9 +131,9 @@ namespace CALVERA.SharePoint.CacheRefresh
 
             try
             {
-                ICacheConfigItem cachecConfigItem = _repository.Update(item);
+                ICacheConfigItem cacheConfigItem = _repository.Update(item);
 
-                if (cachecConfigItem != null && cachecConfigItem.Exists)
+                if (cacheConfigItem != null && cacheConfigItem.Exists)
                 {
                     success = true;
                 }
@@ -152,16 +152,16 @@ namespace CALVERA.SharePoint.CacheRefresh
         {
             _logger.TraceToDeveloper(string.Format("CacheManager::GetCacheDependency(Cache Key: {0}) Enter", cacheKey), 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
 
-            SPCacheFileDependency CacheFileDependency = new InvalidSPCacheFileDependency();
+            SPCacheFileDependency cacheFileDependency = new InvalidSPCacheFileDependency();
 
             try
             {
-                ICacheConfigItem cachecConfigItem = _repository.Get(cacheKey);
+                ICacheConfigItem cacheConfigItem = _repository.Get(cacheKey);
 
-                if (cachecConfigItem != null && cachecConfigItem.Exists)
+                if (cacheConfigItem != null && cacheConfigItem.Exists)
                 {
                     _logger.TraceToDeveloper(string.Format("Found Cache Dependency with {0}", cacheKey), 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
-                    CacheFileDependency = new SPCacheFileDependency(cachecConfigItem);
+                    cacheFileDependency = new SPCacheFileDependency(cacheConfigItem);
                 }
             }
             catch (Exception ex)
@@ -170,8 +170,8 @@ namespace CALVERA.SharePoint.CacheRefresh
                 throw;
             }
 
-            _logger.TraceToDeveloper(string.Format("CacheManager::GetCacheDependency(Exists: {0}) Exit", CacheFileDependency.Exists), 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
-            return CacheFileDependency;
+            _logger.TraceToDeveloper(string.Format("CacheManager::GetCacheDependency(Exists: {0}) Exit", cacheFileDependency.Exists), 0, TraceSeverity.Verbose, Common.Constants.Logging.DefaultLoggingCategory);
+            return cacheFileDependency;
         }
 
         public bool InvalidateCache(string cacheKey)
@@ -183,11 +183,11 @@ namespace CALVERA.SharePoint.CacheRefresh
             try
             {
                 SPService theTimerInstance = SPFarm.Local.TimerService;
-                SPListItem cachecConfigurationListItem = _repository.GetListItem(cacheKey);
+                SPListItem cacheConfigurationListItem = _repository.GetListItem(cacheKey);
 
-                if (cachecConfigurationListItem != null)
+                if (cacheConfigurationListItem != null)
                 {
-                    InvalidateCacheFileJobDefinition.CreateOneTime(cachecConfigurationListItem, theTimerInstance);
+                    InvalidateCacheFileJobDefinition.CreateOneTime(cacheConfigurationListItem, theTimerInstance);
                     success = true;
                 }
             }

@@ -46,9 +46,9 @@ namespace CALVERA.SharePoint.CacheRefresh.PowerShell
             
             Uri uri = new Uri(this.Url);
                         
-            using (var webApp = new SPSite(uri.ToString()))
+            using (var site = new SPSite(uri.ToString()))
             {
-                if (!webApp.RootWeb.Exists)
+                if (!site.RootWeb.Exists)
                 {
                     WriteObject(string.Format("Cannot find SPWeb at {0}", uri.LocalPath));
                 }
