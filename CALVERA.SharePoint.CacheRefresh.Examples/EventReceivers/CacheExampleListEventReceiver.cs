@@ -72,7 +72,6 @@ namespace CALVERA.SharePoint.CacheRefresh.Examples.EventReceivers
                             cacheConfigurationManager.Save(configuration);
                         }
                     }
-                    return;
                 });
             }
             catch (Exception ex)

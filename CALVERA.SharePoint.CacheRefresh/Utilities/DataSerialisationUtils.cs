@@ -24,7 +24,7 @@ namespace CALVERA.SharePoint.CacheRefresh.Utilities
                 }
             }
 
-            return CALVERA.SharePoint.CacheRefresh.Utilities.DataSerialisationUtils.Serialize(value, includedTypes);
+            return Serialize(value, includedTypes);
         }
 
         public static string Serialize<T>(T value, IList<Type> includeTypes)
